@@ -175,6 +175,7 @@ public class AchievementController : UnitySingleton<AchievementController>
 
         debugAchievementResetButton.gameObject.SetActive(false);
 
+        UpdateAchievementUI();
     }
 
     /// <summary>
@@ -202,13 +203,13 @@ public class AchievementController : UnitySingleton<AchievementController>
 
             achievementButtons[i].interactable = achievement.isNew();
 
-            GameObject completedAchievementSO = achievementButtons[i].gameObject.GetChildGameObject("achievementWon");
+            GameObject completedAchievementSO = achievementButtons[i].gameObject.GetChildGameObject("achievementWon", true);
             completedAchievementSO.GetChildGameObject("TextAchievementName").GetComponent<LocalizedText>().LocalizedTextID = achievementsData[i].achievementNameID;
 
-            GameObject newAchievementSO = achievementButtons[i].gameObject.GetChildGameObject("achievementClaim");
+            GameObject newAchievementSO = achievementButtons[i].gameObject.GetChildGameObject("achievementClaim", true);
             newAchievementSO.GetChildGameObject("TextAchievementName").GetComponent<LocalizedText>().LocalizedTextID = achievementsData[i].achievementDescID;
 
-            GameObject incompleteAchievementSO = achievementButtons[i].gameObject.GetChildGameObject("achievementOff");
+            GameObject incompleteAchievementSO = achievementButtons[i].gameObject.GetChildGameObject("achievementOff", true);
             incompleteAchievementSO.GetChildGameObject("TextAchievementName").GetComponent<LocalizedText>().LocalizedTextID = achievementsData[i].achievementDescID;
 
             if (achievement.isNew())
@@ -265,7 +266,7 @@ public class AchievementController : UnitySingleton<AchievementController>
     void AchievementButtonClicked(int index)
     {
         // The index comes from the click handler and refers to achievementsData order.
-        UnitySingleton<PackController>.Instance.CollectReward(achievementsData[index].achievementReward, GameUtils.ECurrencyType.Achievement, true);
+        UnitySingleton<PackController>.Instance.CollectReward(achievementsData[index].achievementReward, GameUtils.ECurrencyType.Achievement, true, 0, string.Empty);
 
         Achievement achievement = FindAchievements(achievementsData[index].name);
         achievement.hasClaimedReward = true;

@@ -1,9 +1,6 @@
-using Assets.Scripts.DebugSystem;
-using Assets.Scripts.DeltaDNA;
 using DeltaDNA;
 using System;
 using UnityEngine;
-using UnityEngine.SocialPlatforms;
 using UnityEngine.UI;
 
 public class CurrencyController : UnitySingleton<CurrencyController>
@@ -188,7 +185,7 @@ public class CurrencyController : UnitySingleton<CurrencyController>
         int amount = 0;
         switch (currencyType)
         {
-            case GameUtils.ECurrencyType.Credits:
+            case GameUtils.ECurrencyType.Credit:
                 amount = Currency.credits;
                 break;
             case GameUtils.ECurrencyType.Gold:

@@ -1166,11 +1166,11 @@ public class WaveController : UnitySingleton<WaveController>
         // Victory or defeat sound
         if (matchStatus == EMatchStatus.Cleared)
         {
-            UnitySingleton<AudioManager>.Instance.PlaySound(AudioManager.ESoundType.MainMenu_WindowOpen);
+            UnitySingleton<AudioManager>.Instance.PlaySound(AudioManager.ESoundType.MatchWon);
         }
         else
 		{
-			UnitySingleton<AudioManager>.Instance.PlaySound(AudioManager.ESoundType.Menu_CloseWindow);
+			UnitySingleton<AudioManager>.Instance.PlaySound(AudioManager.ESoundType.MatchLost);
 		}
     }
 	
