@@ -198,6 +198,8 @@ public class ConsumableController : UnitySingleton<ConsumableController>
         if (!free)
         {
             ModifyConsumableAmount(consumable, -1, DataController.SAVEPRIORITY.QUEUE);
+            // The building producing this consumable shows one less (the loot types share its order).
+            UnitySingleton<BuildingController>.Instance.ConsumableConsumed((LootObject.ELootType)consumable);
         }
 
         switch (consumable)

@@ -59,6 +59,13 @@ public class DataController : UnitySingleton<DataController>
         return true;
     }
 
+    public override void OnApplicationQuit()
+    {
+        // Saves still queued are written before the program ends.
+        FlushQueuedSaves();
+        base.OnApplicationQuit();
+    }
+
     private void LoadAll()
     {
         AchievementController.Instance.LoadAchievements(null);
@@ -80,60 +87,60 @@ public class DataController : UnitySingleton<DataController>
 
     public void SaveAchievementData(SAVEPRIORITY priority)
     {
-        Save("achievements1_21.json", () => AchievementController.Instance.Achievements, priority);
+        Save("achievements1_21.json", AchievementController.Instance.Achievements, priority);
     }
 
     public void SaveAdvertismentData(SAVEPRIORITY priority)
     {
-        Save("watchedads1_21.json", () => AdvertismentController.Instance.WatchedAds, priority);
+        Save("watchedads1_21.json", AdvertismentController.Instance.WatchedAds, priority);
     }
 
     public void SaveCardData(SAVEPRIORITY priority)
     {
-        Save("weaponcards1_21.json", () => CardsController.Instance.WeaponCards, priority);
+        Save("weaponcards1_21.json", CardsController.Instance.WeaponCards, priority);
     }
 
     public void SaveCurrencyData(SAVEPRIORITY priority)
     {
-        Save("currency1_21.json", () => CurrencyController.Instance.Currency, priority);
+        Save("currency1_21.json", CurrencyController.Instance.Currency, priority);
     }
 
     public void SaveDailyData(SAVEPRIORITY priority)
     {
-        Save("daily1_30.json", () => DailyController.Instance.DynamicData, priority);
+        Save("daily1_30.json", DailyController.Instance.DynamicData, priority);
     }
 
     public void SavePackData(SAVEPRIORITY priority)
     {
-        Save("packdata1_21.json", () => PackController.Instance.PackSave, priority);
+        Save("packdata1_21.json", PackController.Instance.PackSave, priority);
     }
 
     public void SaveWeaponData(SAVEPRIORITY priority)
     {
-        Save("weaponcontroller1_21.json", () => WeaponController.Instance.UnlockedWeapons, priority);
+        Save("weaponcontroller1_21.json", WeaponController.Instance.UnlockedWeapons, priority);
     }
 
     public void SaveUpgradeData(SAVEPRIORITY priority)
     {
-        Save("upgrades1_21.json", () => UpgradeController.Instance.Upgrades, priority);
+        Save("upgrades1_21.json", UpgradeController.Instance.Upgrades, priority);
     }
 
     public void SaveChallengeData(SAVEPRIORITY priority)
     {
-        Save("challenges1_21.json", () => ChallengeController.Instance.Challenges, priority);
+        Save("challenges1_21.json", ChallengeController.Instance.Challenges, priority);
     }
 
     public void SaveConsumableData(SAVEPRIORITY priority)
     {
-        Save("consumables1_21.json", () => ConsumableController.Instance.Consumables, priority);
+        Save("consumables1_21.json", ConsumableController.Instance.Consumables, priority);
     }
 
     /// <summary>
-    /// The data is read when the file is written, so a queued save writes the latest state.
+    /// The controller's live data object is kept, so a queued save writes its latest state.
     /// </summary>
-    private void Save<T>(string file, Func<T> data, SAVEPRIORITY priority)
+    private void Save<T>(string file, T data, SAVEPRIORITY priority)
     {
-        Action save = () => JsonUtils<T>.Save(file, data(), false);
+        Action save = () => JsonUtils<T>.Save(file, data, false);
 
         if (priority == SAVEPRIORITY.QUEUE)
         {

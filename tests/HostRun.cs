@@ -16,12 +16,20 @@ public static class HostRun
         return Directory.CreateTempSubdirectory("game-saves-").FullName;
     }
 
+    /// <summary>
+    /// The same on a device that is offline (no rewarded ad is available).
+    /// </summary>
+    public static string RunOffline(string saveFolder, params string[] commands)
+    {
+        return Run(saveFolder, "1", commands);
+    }
+
     public static string Run(string saveFolder, params string[] commands)
     {
         return Run(saveFolder, null, commands);
     }
 
-    public static string Run(string saveFolder, string offline, params string[] commands)
+    static string Run(string saveFolder, string offline, string[] commands)
     {
         var start = new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "Host.dll"))
         {
