@@ -98,7 +98,6 @@ namespace UnityEngine
         private readonly HashSet<string> triggers = new HashSet<string>();
 
         public void SetBool(string name, bool value) { bools[name] = value; }
-        public bool GetBool(string name) { return bools.TryGetValue(name, out bool value) && value; }
         public void SetTrigger(string name) { triggers.Add(name); }
 
         public void Play(string stateName, int layer = -1, float normalizedTime = 0f)

@@ -41,7 +41,6 @@ namespace UnityEngine
             }
             Input.pointerDown = false;
             Input.keysDown.Clear();
-            Time.time += Time.deltaTime;
         }
 
         // A touch / mouse press at that screen position for the next frame only.

@@ -14,7 +14,6 @@ namespace UnityEngine
         internal bool active = true;
         internal LayoutNode source;       // the layout line it was built from (Instantiate rebuilds it)
 
-        public GameObject() : this("New Game Object") { }
 
         public GameObject(string name) : this(name, true) { }
 

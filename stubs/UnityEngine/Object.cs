@@ -31,9 +31,7 @@ namespace UnityEngine
         public override string ToString() { return name + " (" + GetType().FullName + ")"; }
 
         public static T Instantiate<T>(T original) where T : Object { return (T)Layout.Instantiate(original, null, null, null); }
-        public static T Instantiate<T>(T original, Transform parent) where T : Object { return (T)Layout.Instantiate(original, parent, null, null); }
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object { return (T)Layout.Instantiate(original, null, position, rotation); }
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object { return (T)Layout.Instantiate(original, parent, position, rotation); }
 
         // Takes effect at the end of the frame (EngineHost.RunFrame).
         public static void Destroy(Object obj) { EngineHost.pendingDestroy.Add(obj); }

@@ -9,7 +9,6 @@ namespace UnityEngine
     public static class Time
     {
         public static float deltaTime { get { return 1f / 30f; } }
-        public static float time { get; internal set; }
     }
 
     public enum KeyCode { None = 0, Escape = 27 }
@@ -17,7 +16,6 @@ namespace UnityEngine
     public struct Touch
     {
         public int fingerId;
-        public Vector2 position;
     }
 
     public static class Input
@@ -31,7 +29,7 @@ namespace UnityEngine
 
         public static Touch[] touches
         {
-            get { return pointerDown ? new[] { new Touch { fingerId = 0, position = mousePosition } } : new Touch[0]; }
+            get { return pointerDown ? new[] { new Touch { fingerId = 0 } } : new Touch[0]; }
         }
     }
 

@@ -13,7 +13,6 @@ namespace UnityEngine.Events
         private readonly List<UnityAction> calls = new List<UnityAction>();
 
         public void AddListener(UnityAction call) { calls.Add(call); }
-        public void RemoveListener(UnityAction call) { calls.Remove(call); }
         public void RemoveAllListeners() { calls.Clear(); }
         public void Invoke() { foreach (UnityAction call in calls.ToArray()) call(); }
     }
@@ -23,7 +22,6 @@ namespace UnityEngine.Events
         private readonly List<UnityAction<T0>> calls = new List<UnityAction<T0>>();
 
         public void AddListener(UnityAction<T0> call) { calls.Add(call); }
-        public void RemoveListener(UnityAction<T0> call) { calls.Remove(call); }
         public void RemoveAllListeners() { calls.Clear(); }
         public void Invoke(T0 arg0) { foreach (UnityAction<T0> call in calls.ToArray()) call(arg0); }
     }
@@ -72,21 +70,20 @@ namespace UnityEngine.UI
         public float fillAmount { get; set; } = 1f;
     }
 
-    // The value stays within minValue..maxValue; onValueChanged fires when it changes.
+    // The value stays within 0..maxValue; onValueChanged fires when it changes.
     public class Slider : Selectable
     {
         public class SliderEvent : UnityEvent<float> { }
 
-        private float min, max = 1f, current;
+        private float max = 1f, current;
 
         public SliderEvent onValueChanged { get; set; } = new SliderEvent();
-        public float minValue { get { return min; } set { min = value; Set(current); } }
         public float maxValue { get { return max; } set { max = value; Set(current); } }
         public float value { get { return current; } set { Set(value); } }
 
         private void Set(float input)
         {
-            float clamped = Mathf.Clamp(input, min, max);
+            float clamped = Mathf.Clamp(input, 0f, max);
             if (clamped == current) return;
             current = clamped;
             onValueChanged.Invoke(current);
