@@ -124,6 +124,7 @@ public class AudioManager : UnitySingleton<AudioManager> {
 
             //load initial JSON
             LoadAudioData();
+            this.soundPlayer.volume = this.GetSoundVolume();
         }
     }
 
@@ -351,10 +352,11 @@ public class AudioManager : UnitySingleton<AudioManager> {
     }
 
     /// <summary>
-    /// Starts at silence and fades in; the fade-out timer is left untouched.
+    /// Starts at silence and fades in; a running fade-out ends, so it cannot stop the new music.
     /// </summary>
     void PlayMusic()
     {
+        this.musicFadeOutTimer = 0f;
         // A zero musicFadeInDuration leaves the timer at zero, so no fade runs and the volume
         // stays at 0.
         this.musicFadeInTimer = this.musicFadeInDuration;

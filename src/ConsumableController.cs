@@ -166,7 +166,7 @@ public class ConsumableController : UnitySingleton<ConsumableController>
     }
 
     /// <summary>
-    /// A few of each consumable to start with.
+    /// One of each consumable to start with.
     /// </summary>
     public void ResetConsumables()
     {

@@ -56,6 +56,8 @@ public class MenuUIController : UnitySingleton<MenuUIController> {
 
         // The popups are bound first: this shows one for each weapon the progress newly unlocks.
         UnitySingleton<WeaponController>.Instance.UnlockWeaponByLevel(UnitySingleton<ChallengeController>.Instance.GetChallengeProgressionIndex());
+        // The store was bound before this unlock, so a newly unlocked weapon's pack is enabled now.
+        UnitySingleton<PackController>.Instance.RefreshWeaponPacksInteractibility();
     }
 
     /// <summary>
@@ -76,9 +78,15 @@ public class MenuUIController : UnitySingleton<MenuUIController> {
         ShowPopup(notEnoughCurrencyPopup, text);
     }
 
+    /// <summary>
+    /// While the popup is open, each further unlock adds its line below the others.
+    /// </summary>
     public void ShowUnlockedWeaponPopup(GameUtils.BaseID weaponID, int unlockLvl) {
         LocalizationManager localization = UnitySingleton<LocalizationManager>.Instance;
         string text = string.Format(localization.GetLocalizedString(UNLOCKED_WEAPON_TEXT), localization.GetLocalizedString("WEAPON_NAME_" + weaponID), unlockLvl);
+        if(unlockedWeaponPopup.activeSelf) {
+            text = unlockedWeaponPopup.GetChildGameObject("PopupText").GetComponent<Text>().text + "\n" + text;
+        }
         ShowPopup(unlockedWeaponPopup, text);
     }
 

@@ -7,6 +7,8 @@ using UnityEngine.UI;
 /// </summary>
 public class PrizeController : UnitySingleton<PrizeController> {
 
+    private bool closeButtonBound = false;
+
     /// <summary>
     /// One rolled reward: its data, and the cards and consumables its roll gave.
     /// </summary>
@@ -50,10 +52,11 @@ public class PrizeController : UnitySingleton<PrizeController> {
         prizePanel.SetActive(true);
         prizePanel.GetChildGameObject("PrizeText").GetComponent<Text>().text = string.Join("\n", lines);
 
-        Button closeButton = prizePanel.GetChildGameObject("ClosePrizeButton").GetComponent<Button>();
-        // Cleared first so repeated openings never stack close handlers.
-        closeButton.onClick.RemoveAllListeners();
-        closeButton.onClick.AddListener(() => prizePanel.SetActive(false));
+        // Bound once: this controller lives in one scene, and the button's other listeners (its sound) stay.
+        if(!closeButtonBound) {
+            closeButtonBound = true;
+            prizePanel.GetChildGameObject("ClosePrizeButton").GetComponent<Button>().onClick.AddListener(() => prizePanel.SetActive(false));
+        }
 
         UnitySingleton<AudioManager>.Instance.PlaySound(AudioManager.ESoundType.OpenPrize);
     }

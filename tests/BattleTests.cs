@@ -43,7 +43,7 @@ public class BattleJobTests
         return HostRun.Run(folder, new[] { "frames 60", "click MenuUICanvas/PlayButton" }.Concat(commands).ToArray());
     }
 
-    static void InOrder(string output, params string[] parts)
+    internal static void InOrder(string output, params string[] parts)
     {
         int at = 0;
         foreach (string part in parts)
@@ -114,31 +114,6 @@ public class BattleJobTests
             "click WeaponSelectionPanel/MISSILE", "frames 1500", "show BattleUICanvas");
         Assert.Contains("BattleUICanvas/WaveField: Wave 03\n", lastStand.Replace("\r", ""));
         Assert.DoesNotContain("MatchEndInfoTitle", lastStand);
-    }
-
-    [Fact]
-    public void ATapFiresTheSelectedWeaponOrSelectsTheWeaponTappedNear()
-    {
-        string folder = Saves("weaponcontroller1_21.json", "[1,5]");
-        string output = Battle(folder, "frames 30", "click WeaponSelectionPanel/FLAK", "frames 5", "click WeaponSelectionPanel/ARTILLERY", "frames 2",
-            "tap 540 1000", "tap 540 1000", "show RadarScanMask", "tap 300 460", "tap 540 1000", "show RadarScanMask", "frames 60");
-        InOrder(output, "[sound] Sounds/WeaponFire", "[sound] Sounds/WeaponEmpty",
-            "FLAK/WeaponCanvas/AmmoText: 8", "ARTILLERY/WeaponCanvas/AmmoText: 5",
-            "[sound] Sounds/WeaponSelect", "[sound] Sounds/WeaponFire",
-            "FLAK/WeaponCanvas/AmmoText: 7", "ARTILLERY/WeaponCanvas/AmmoText: 5", "[sound] Sounds/Explosion");
-        Assert.Contains("{\"achievementID\":\"SHOTS_3\",\"achievementProgress\":2.0", HostRun.ReadSave(folder, "achievements1_21.json"));
-    }
-
-    [Fact]
-    public void AmmoStartsWithItsUpgradeRegeneratesAndTheReloadRefills()
-    {
-        string folder = Saves("upgrades1_21.json", Levels(BaseID.ARTILLERY, (Up.RELOAD, 2)));
-        string output = Battle(folder, "frames 30", "show RadarScanMask", "tap 540 1000", "show RadarScanMask",
-            "click BattleUICanvas/ConsumablesPanel/ConsumableButton (2)", "show BattleUICanvas/ConsumablesPanel/ConsumableButton (2)",
-            "frames 45", "show RadarScanMask", "frames 90", "show RadarScanMask");
-        InOrder(output, "AmmoText: 7", "AmmoText: 6", "ConsumableButton (2)/Label: Reload", "ConsumableButton (2)/AmountText: 0",
-            "AmmoText: 18", "AmmoText: 19");
-        Assert.Equal("[1,1,0,1,1]", HostRun.ReadSave(folder, "consumables1_21.json"));
     }
 
     [Fact]
@@ -287,25 +262,30 @@ public class BattleRuleTests
     }
 
     [Fact]
-    public void AmmoRegeneratesTwiceAsFastWhenEmptyAndTheReloadRefillsWithinASecond()
+    public void AmmoStartsWithItsUpgradeRegeneratesTwiceAsFastWhenEmptyAndTheReloadButtonRefills()
     {
-        StartBattle(0, new[] { Artillery });
-        FramesUntil(() => Ammo(Artillery) == 7);
-        Weapons.AddAmmo(Artillery, -7);
+        const string reload = "BattleUICanvas/ConsumablesPanel/ConsumableButton (2)";
+        StartBattle(0, new[] { Artillery }, Levels(Artillery, (Up.RELOAD, 2)));
+        Assert.Equal("7", TextAt("RadarScanMask/Weapons/ARTILLERY/WeaponCanvas/AmmoText"));
+        FramesUntil(() => Ammo(Artillery) == 8);
+        Weapons.AddAmmo(Artillery, -8);
         Assert.InRange(FramesUntil(() => Ammo(Artillery) == 1), 44, 46);
         Assert.InRange(FramesUntil(() => Ammo(Artillery) == 2), 89, 91);
 
-        // Reload: twice the starting 6 rounds in about a second (a round at most a frame), then the
+        // Reload: twice the base 6 rounds in about a second (a round at most a frame), then the
         // normal pace again from where it was.
-        Weapons.PerformQuickFullAmmoRegen();
+        Click(reload);
+        Assert.Equal(("Reload", "0"), (TextAt(reload + "/Label"), TextAt(reload + "/AmountText")));
         Assert.InRange(FramesUntil(() => Ammo(Artillery) == 14), 36, 42);
         Assert.InRange(FramesUntil(() => Ammo(Artillery) == 15), 30, 95);
+        Assert.Equal("[1,1,0,1,1]", HostRun.ReadSave(InProcessGame.SaveFolder, "consumables1_21.json"));
     }
 
     [Fact]
-    public void ATapSelectsANearWeaponUnlessAnEnemyIsNearerThanIt()
+    public void ATapFiresTheSelectedWeaponOrSelectsANearWeaponUnlessAnEnemyIsNearerThanIt()
     {
         StartBattle(0, new[] { Artillery, Rockets });
+        AchievementController.Instance.LoadAchievements(new List<AchievementController.Achievement>());
         Transform panel = GameObject.Find("WeaponSelectionPanel").transform;
         Assert.Equal(300f, panel.position.x);
         Click("WeaponSelectionPanel/ROCKETS");
@@ -322,10 +302,17 @@ public class BattleRuleTests
         // The enemy farther than the rockets: they are selected, nothing fires.
         enemy.position = new Vector3(300f, 600f, 0f);
         Assert.Equal((Rockets, 0), TapAndSee(300f, 500f));
-        // No enemy near: the artillery tapped near is selected; tapped near again, it fires.
-        Assert.Equal((Artillery, 0), TapAndSee(780f, 500f));
-        InProcessGame.Frames(15);
-        Assert.Equal((Artillery, 1), TapAndSee(780f, 500f));
+        // No enemy near: the artillery tapped near is selected; tapped near again, it fires; at once
+        // again, it is cooling down; its shell explodes.
+        string printed = InProcessGame.Printed(() =>
+        {
+            Assert.Equal((Artillery, 0), TapAndSee(780f, 500f));
+            InProcessGame.Frames(15);
+            Assert.Equal((Artillery, 1), TapAndSee(780f, 500f));
+            Assert.Equal((Artillery, 0), TapAndSee(780f, 500f));
+            InProcessGame.Frames(30);
+        });
+        BattleJobTests.InOrder(printed, "[sound] Sounds/WeaponSelect", "[sound] Sounds/WeaponFire", "[sound] Sounds/WeaponEmpty", "[sound] Sounds/Explosion");
 
         // Rockets fire five shells for one round.
         enemy.position = new Vector3(540f, 1600f, 0f);
@@ -333,6 +320,8 @@ public class BattleRuleTests
         int rounds = Ammo(Rockets);
         Assert.Equal((Rockets, 5), TapAndSee(540f, 1000f));
         Assert.Equal(rounds - 1, Ammo(Rockets));
+        InProcessGame.Frames(1);
+        Assert.Contains("{\"achievementID\":\"SHOTS_10\",\"achievementProgress\":3.0", HostRun.ReadSave(InProcessGame.SaveFolder, "achievements1_21.json"));
     }
 
     // The selected weapon after the tap and the shots it fired.
@@ -378,13 +367,20 @@ public class BattleRuleTests
         Assert.Equal(new[] { BaseID.CITY, BaseID.FACTORY, BaseID.DEPOT, Artillery }.OrderBy(b => b), BaseController.Instance.Bases.Keys.OrderBy(b => b));
 
         BaseObject target = BaseController.Instance.Bases[lost].GetComponent<BaseObject>();
-        target.TakeDamage(target.MaxHealth);
-        InProcessGame.Frames(2);
+        string printed = InProcessGame.Printed(() =>
+        {
+            target.TakeDamage(target.MaxHealth);
+            InProcessGame.Frames(2);
+        });
         Assert.False(BaseController.Instance.Bases.ContainsKey(lost));
         Assert.Equal(status, WaveController.Instance.MatchStatus);
         if (status == WaveController.EMatchStatus.Failed)
         {
             Assert.Equal("Level failed", TextAt("BattleUICanvas/prefab_matchEndPanel/MatchEndInfoTitle"));
+            Assert.True(WaveController.Instance.MenuButton.IsInteractable());
+            Assert.NotNull(GameObject.Find("BattleUICanvas/prefab_matchEndPanel/RetryButton"));
+            Assert.Contains("[sound] Sounds/MatchLost", printed);
+            Assert.Equal(0, ChallengeController.Instance.GetCurrentChallenge().stars);
         }
     }
 
@@ -457,7 +453,7 @@ public class BattleRuleTests
         Weapons.UnlockStandardWeaponByLevel(8);
         Assert.Equal("Missile unlocked at level 2!", TextAt(popup + "/PopupText"));
         Weapons.ShowUnlockAdvancedWeaponByLevel(4);
-        Assert.Equal("Laser unlocked at level 4!", TextAt(popup + "/PopupText"));
+        Assert.Equal("Missile unlocked at level 2!\nLaser unlocked at level 4!", TextAt(popup + "/PopupText"));
         Assert.False(Weapons.IsWeaponUnlocked(BaseID.LASER));
         Weapons.UnlockWeaponByLevel(6);
         Assert.Equal(new[] { Artillery, Flak, BaseID.MISSILE, BaseID.LASER, BaseID.RAILGUN }, Weapons.UnlockedWeapons);

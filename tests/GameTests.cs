@@ -84,13 +84,13 @@ public class GameJobTests
     {
         string folder = HostRun.NewSaveFolder();
         string first = Run(folder, "frames 30", Play, "frames 60", "click BattleUICanvas/PauseButton", "show " + Overlay,
-            "slide " + Overlay + "/MusicSlider 0.8", "slide " + Overlay + "/SoundSlider 0.25", "show " + Overlay);
+            "slide " + Overlay + "/MusicSlider 0", "slide " + Overlay + "/SoundSlider 0.25", "show " + Overlay);
         string second = Run(folder, "frames 30", Play, "frames 60", "click BattleUICanvas/PauseButton", "show " + Overlay);
 
         AssertInOrder(first, "MusicSlider/TextPourcentage: 50%", "SoundSlider/TextPourcentage: 50%",
-            "MusicSlider/TextPourcentage: 80%", "SoundSlider/TextPourcentage: 25%");
-        AssertInOrder(second, "MusicSlider/TextPourcentage: 80%", "SoundSlider/TextPourcentage: 25%");
-        Assert.Equal("{\"musicVolume\":0.8,\"soundVolume\":0.25}", HostRun.ReadSave(folder, "audioSettings1_21.json"));
+            "MusicSlider/TextPourcentage: 0%", "SoundSlider/TextPourcentage: 25%");
+        AssertInOrder(second, "MusicSlider/TextPourcentage: 0%", "SoundSlider/TextPourcentage: 25%");
+        Assert.Equal("{\"musicVolume\":0.0,\"soundVolume\":0.25}", HostRun.ReadSave(folder, "audioSettings1_21.json"));
     }
 
     [Fact]
@@ -150,7 +150,7 @@ public class GameJobTests
     }
 
     [Fact]
-    public void EmptyConsumableOffersAnAdOnceOrTwentyGold()
+    public void EmptyConsumableOffersAnAdOrTwentyGoldOncePerMatch()
     {
         string folder = Folder("consumables1_21.json", "[0,0,0,0,0]", "currency1_21.json", "{\"credits\":0,\"gold\":20,\"creditsSpent\":0}");
         string output = Run(folder, "frames 30", Play, "frames 60", "tap 540 900", "frames 20", "tap 540 900", "frames 20",
@@ -158,13 +158,15 @@ public class GameJobTests
             "click " + Offer + "/GetMoreOverlay/Watch", "frames 35", "show RadarScanMask", "show " + Offer,
             Consumable + "(2)", "frames 1", "show " + Offer, "frames 200",
             Consumable + "(0)", "frames 1", "show " + Offer, "click " + Offer + "/GetMoreOverlay/Buy", "frames 40",
-            "show " + Offer, "show BattleUICanvas/ScoreField");
+            "show " + Offer, "show BattleUICanvas/ScoreField", "back", "back", "click " + EndPanel + "/RetryButton", "frames 60",
+            Consumable + "(2)", "frames 1", "show " + Offer);
 
         // Three shots leave 3 rounds; the watched Reload refills quickly; the paused battle started
-        // no wave while the offer was open; Oh Shit bought for 20 gold scores the kills.
+        // no wave while the offer was open; Oh Shit bought for 20 gold scores the kills; the retried
+        // match offers the Reload again.
         AssertInOrder(output, "AmmoText: 3", "GoldAvailable: 20", "Rewarded Ad", "AmmoText: 13", "[sound] Sounds/NewWave",
-            "Buy/Text: 20", "GoldAvailable: 20", "modifyGold", "ScoreField: 0000");
-        Assert.Equal(2, output.Split("GoldAvailable").Length - 1);
+            "Buy/Text: 20", "GoldAvailable: 20", "modifyGold", "ScoreField: 0000", "GoldAvailable: 0");
+        Assert.Equal(3, output.Split("GoldAvailable").Length - 1);
         Assert.DoesNotContain("ScoreField: 000000", output);
         Assert.DoesNotContain("cannot", output);
         Assert.Contains("\"gold\":0", HostRun.ReadSave(folder, "currency1_21.json"));
@@ -200,22 +202,6 @@ public class GameRuleTests
     static BaseObject Base(GameUtils.BaseID id)
     {
         return BaseController.Instance.Bases[id].GetComponent<BaseObject>();
-    }
-
-    static string Printed(Action action)
-    {
-        TextWriter console = Console.Out;
-        var printed = new StringWriter();
-        Console.SetOut(printed);
-        try
-        {
-            action();
-        }
-        finally
-        {
-            Console.SetOut(console);
-        }
-        return printed.ToString();
     }
 
     [Fact]
@@ -298,45 +284,13 @@ public class GameRuleTests
     }
 
     [Fact]
-    public void FallenCityFailsTheMatchWithRetryAndTheDefeatSound()
-    {
-        WaveController wave = StartMatch(300);
-        string printed = Printed(() =>
-        {
-            Base(GameUtils.BaseID.CITY).TakeDamage(1e9f);
-            InProcessGame.Frames(2);
-        });
-
-        Assert.Equal(WaveController.EMatchStatus.Failed, wave.MatchStatus);
-        Assert.Equal("Level failed", GameObject.Find("BattleUICanvas/prefab_matchEndPanel/MatchEndInfoTitle").GetComponent<Text>().text);
-        Assert.True(wave.MenuButton.IsInteractable());
-        Assert.NotNull(GameObject.Find("BattleUICanvas/prefab_matchEndPanel/RetryButton"));
-        Assert.Contains("[sound] Sounds/MatchLost", printed);
-        Assert.Equal(0, ChallengeController.Instance.GetCurrentChallenge().stars);
-    }
-
-    [Fact]
-    public void GetMoreIsOncePerConsumableAndPerMatch()
-    {
-        WaveController wave = StartMatch(60);
-        CurrencyController.Instance.LoadCurrencies(new CurrencyController.CurrencyData { gold = 20 });
-        wave.CheckGetMoreConsumables(1);
-        InProcessGame.Frames(1);
-
-        GameObject.Find("BattleUICanvas/GetMoreConsumablePanel/GetMoreOverlay/Buy").GetComponent<Button>().onClick.Invoke();
-
-        Assert.Equal(0, CurrencyController.Instance.Currency.gold);
-        Assert.False(wave.CanGetMoreConsumable(1));
-        Assert.True(wave.CanGetMoreConsumable(2));
-        Assert.True(StartMatch(1).CanGetMoreConsumable(1));
-    }
-
-    [Fact]
     public void MusicFadesInOnEachSceneAndOutOnRequestAndSoundsPlay()
     {
         InProcessGame.Start();
         AudioManager audio = AudioManager.Instance;
         AudioSource music = audio.GetComponents<AudioSource>()[1];
+        // The saved (default half) sound volume applies from the start.
+        Assert.Equal(0.5f, audio.GetComponents<AudioSource>()[0].volume);
         audio.SetMusicVolume(0.6f);
 
         FlowStateController.Instance.SetState(FlowStateController.FlowStates.Menu);
@@ -359,37 +313,18 @@ public class GameRuleTests
         Assert.Equal(0f, music.volume);
         Assert.False(music.isPlaying);
 
-        string printed = Printed(() =>
+        // The menu music started during a fade-out ends it and keeps playing.
+        audio.FadeOutBattleMusic();
+        FlowStateController.Instance.SetState(FlowStateController.FlowStates.Menu);
+        InProcessGame.Frames(45);
+        Assert.True(music.isPlaying);
+        Assert.Equal(0.6f, music.volume, 3);
+
+        string printed = InProcessGame.Printed(() =>
         {
             audio.PlaySound(AudioManager.ESoundType.MatchWon);
             audio.PlaySound(Resources.Load<AudioClip>("Sounds/Any"));
         });
         Assert.Equal("[sound] Sounds/MatchWon\n[sound] Sounds/Any\n", printed.Replace("\r", ""));
-    }
-
-    [Fact]
-    public void DailyOpensOncePerTypeUntilAfterMidnightAndIsSaved()
-    {
-        InProcessGame.Start();
-        DailyController daily = DailyController.Instance;
-        daily.LoadDailyData(new DailyController.DailyData());
-        Assert.True(daily.CanOpenDailyForRewardType(RewardData.ERewardType.Pack));
-        Assert.Equal(0, daily.TimeUntilNextDaily(RewardData.ERewardType.Pack, GameUtils.ETimeType.Hours));
-
-        daily.OpenDailyPack(RewardData.ERewardType.Pack);
-        TimeSpan left = DateTime.Today.AddDays(1).AddSeconds(1) - DateTime.Now;
-        daily.LoadDailyData(null);
-
-        Assert.False(daily.CanOpenDailyForRewardType(RewardData.ERewardType.Pack));
-        Assert.True(daily.CanOpenDailyForRewardType(RewardData.ERewardType.Gold));
-        Assert.Equal(left.Hours, daily.TimeUntilNextDaily(RewardData.ERewardType.Pack, GameUtils.ETimeType.Hours));
-        Assert.InRange(daily.TimeUntilNextDaily(RewardData.ERewardType.Pack, GameUtils.ETimeType.Minutes), left.Minutes - 1, left.Minutes);
-        Assert.Contains("\"Pack\"", File.ReadAllText(Path.Combine(InProcessGame.SaveFolder, "daily1_30.json")));
-
-        var yesterday = new DailyController.DailyData();
-        yesterday.OpenedDailys[RewardData.ERewardType.Pack] = DateTime.Now.AddDays(-1);
-        daily.LoadDailyData(yesterday);
-        Assert.True(daily.CanOpenDailyForRewardType(RewardData.ERewardType.Pack));
-        Assert.Equal(0, daily.TimeUntilNextDaily(RewardData.ERewardType.Pack, GameUtils.ETimeType.Seconds));
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 
@@ -44,5 +45,22 @@ public static class InProcessGame
         Start();
         SceneManager.LoadScene(scene);
         Frames(frames);
+    }
+
+    // What the game printed (its sounds and events) while the action ran.
+    public static string Printed(Action action)
+    {
+        TextWriter console = Console.Out;
+        var printed = new StringWriter();
+        Console.SetOut(printed);
+        try
+        {
+            action();
+        }
+        finally
+        {
+            Console.SetOut(console);
+        }
+        return printed.ToString();
     }
 }

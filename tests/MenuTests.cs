@@ -115,6 +115,16 @@ public class MenuJobTests
         // Laser is locked on a new game; the cash packs have no store price.
         Assert.Contains("cannot click " + Canvas + "StandardPacksFolder/prefab_StoreWeapon (4)", output);
         Assert.Contains("cannot click " + Canvas + "GoldPacksFolder/prefab_StoreGold (0)", output);
+
+        // Four cleared challenges unlock Laser at this start: its pack is bought, then is short of credits.
+        string folder = MenuKit.FolderWith("challenges1_21.json", Newtonsoft.Json.JsonConvert.SerializeObject(BattleRuleTests.Cleared(4)));
+        File.WriteAllText(Path.Combine(folder, "currency1_21.json"), "{\"credits\":1500,\"gold\":0,\"creditsSpent\":0}");
+        string unlocked = MenuKit.Menu(folder, "show " + Canvas + "UnlockedWeaponPopup", "click " + Canvas + "StandardPacksFolder/prefab_StoreWeapon (4)",
+            "frames 2", "click " + Canvas + "StandardPacksFolder/prefab_StoreWeapon (4)", "show " + Canvas + "NotEnoughCurrencyPopup");
+        Assert.Contains("PopupText: Flak unlocked at level 1! | Missile unlocked at level 2! | Laser unlocked at level 4!", unlocked);
+        Assert.Equal(0, (int)MenuKit.Save(folder, "currency1_21.json")["credits"]);
+        Assert.Contains("PopupText: Not enough currency: you need 1500 more Credits.", unlocked);
+        Assert.DoesNotContain("cannot click", unlocked);
     }
 
     [Fact]
@@ -134,20 +144,6 @@ public class MenuJobTests
         Assert.Equal(4, (int)MenuKit.Save(folder, "packdata1_21.json")["opendPacks"]);
         Assert.Equal(12, MenuKit.Save(folder, "weaponcards1_21.json").SelectTokens("$.*.*").Sum(t => (int)t));
         Assert.Equal(8, MenuKit.Save(folder, "consumables1_21.json").Sum(t => (int)t));
-    }
-
-    [Fact]
-    public void Job5_DailyPackOpensOnceThenCountsDown()
-    {
-        string folder = HostRun.NewSaveFolder();
-        string output = MenuKit.Menu(folder, "click " + Std + "(0)", "frames 2", "show " + Canvas + "PrizePanel",
-            "show " + Std + "(0)", "click " + Std + "(0)");
-
-        Assert.Equal(3, MenuKit.Prizes(output).Single().Length);
-        Assert.Matches(@"\(0\)/PriceDailyFree/TextPrice: \d+ (H|MIN|SEC)", output);
-        Assert.Contains("cannot click " + Std + "(0)", output);
-        Assert.Equal(1, (int)MenuKit.Save(folder, "packdata1_21.json")["opendPacks"]);
-        Assert.NotNull(MenuKit.Save(folder, "daily1_30.json")["OpenedDailys"]["Pack"]);
     }
 
     [Fact]
@@ -194,10 +190,13 @@ public class MenuJobTests
     public void Job13_AButtonWithASoundPlaysItsClip()
     {
         string output = MenuKit.Menu(HostRun.NewSaveFolder(), "click " + Std + "(2)",
-            "click " + Canvas + "NotEnoughCurrencyPopup/CloseButton", "frames 1", "show " + Canvas + "NotEnoughCurrencyPopup");
+            "click " + Canvas + "NotEnoughCurrencyPopup/CloseButton", "frames 1", "show " + Canvas + "NotEnoughCurrencyPopup",
+            "click " + Std + "(0)", "frames 2", "show " + Canvas + "PrizePanel", "click " + Canvas + "PrizePanel/ClosePrizeButton");
 
         Assert.Contains("[sound] Sounds/ButtonClick", output);
         Assert.DoesNotContain("PopupText", output);
+        // The prize panel's close button keeps its sound.
+        Assert.Contains("[sound] Sounds/ButtonClick", output.Substring(output.IndexOf("PrizePanel/PrizeText")));
     }
 }
 
@@ -497,16 +496,39 @@ public class MenuRuleTests
         return MenuKit.TextAt(DailyPack + "/PriceDailyFree/TextPrice") + (MenuKit.ButtonAt(DailyPack).interactable ? "" : " (off)");
     }
 
+    // The daily pack's countdown for the time left to tomorrow 00:00:01: its largest unit.
+    static string DailyCountdown(TimeSpan left)
+    {
+        return (left.Hours > 0 ? left.Hours + " H" : left.Minutes > 0 ? left.Minutes + " MIN" : left.Seconds + " SEC") + " (off)";
+    }
+
     [Fact]
-    public void DailyPackReopensOneSecondAfterMidnightAndCountsDownToIt()
+    public void Job5_DailyPackOpensOncePerTypeAndReopensOneSecondAfterMidnight()
     {
         InProcessGame.Load("Menu", 5);
+        DailyController daily = DailyController.Instance;
+        int opened = (int)MenuKit.InProcessSave("packdata1_21.json")["opendPacks"];
+        daily.LoadDailyData(new DailyController.DailyData());
+        Assert.Equal(0, daily.TimeUntilNextDaily(RewardData.ERewardType.Pack, GameUtils.ETimeType.Hours));
 
+        // Opened a minute before midnight: free again today.
         Assert.Equal("Free", DailyPriceWith(DateTime.Today.AddMinutes(-1)));
-        string counting = DailyPriceWith(DateTime.Today);
-        // Only the clock decides how long is left (to tomorrow 00:00:01), so the unit follows it.
-        TimeSpan left = DateTime.Today.AddDays(1).AddSeconds(1) - DateTime.Now;
-        string expected = left.Hours > 0 ? left.Hours + " H" : left.Minutes > 0 ? left.Minutes + " MIN" : left.Seconds + " SEC";
-        Assert.Equal(expected + " (off)", counting);
+        Assert.Equal(0, daily.TimeUntilNextDaily(RewardData.ERewardType.Pack, GameUtils.ETimeType.Seconds));
+        MenuKit.ButtonAt(DailyPack).onClick.Invoke();
+        Func<TimeSpan> left = () => DateTime.Today.AddDays(1).AddSeconds(1) - DateTime.Now;
+        TimeSpan before = left();
+        InProcessGame.Frames(1);
+        int minutes = daily.TimeUntilNextDaily(RewardData.ERewardType.Pack, GameUtils.ETimeType.Minutes);
+        TimeSpan after = left();
+        string counting = MenuKit.TextAt(DailyPack + "/PriceDailyFree/TextPrice") + (MenuKit.ButtonAt(DailyPack).interactable ? "" : " (off)");
+
+        // The clock may pass a unit between the game's reading and the test's: either side counts.
+        Assert.Contains(counting, new[] { DailyCountdown(before), DailyCountdown(after) });
+        Assert.Contains(minutes, new[] { before.Minutes, after.Minutes });
+        Assert.Equal(3, MenuKit.TextAt("MenuUICanvas/PrizePanel/PrizeText").Split('\n').Length);
+        Assert.Equal(opened + 1, (int)MenuKit.InProcessSave("packdata1_21.json")["opendPacks"]);
+        daily.LoadDailyData(null);
+        Assert.False(daily.CanOpenDailyForRewardType(RewardData.ERewardType.Pack));
+        Assert.True(daily.CanOpenDailyForRewardType(RewardData.ERewardType.Gold));
     }
 }

@@ -165,6 +165,5 @@ namespace UnityEngine
     {
         public bool interactable { get; set; } = true;
         public bool blocksRaycasts { get; set; } = true;
-        public float alpha { get; set; } = 1f;
     }
 }
