@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using Newtonsoft.Json;
 using UnityEngine;
@@ -18,16 +17,6 @@ public class BattleJobTests
 {
     const string StartPanel = "BattleUICanvas/ChallengeStartContainer/ChallengeStartPanel/";
 
-    static string Saves(params string[] files)
-    {
-        string folder = HostRun.NewSaveFolder();
-        for (int i = 0; i < files.Length; i += 2)
-        {
-            File.WriteAllText(Path.Combine(folder, files[i]), files[i + 1]);
-        }
-        return folder;
-    }
-
     static string Cleared(int count)
     {
         return JsonConvert.SerializeObject(BattleRuleTests.Cleared(count));
@@ -43,32 +32,21 @@ public class BattleJobTests
         return HostRun.Run(folder, new[] { "frames 60", "click MenuUICanvas/PlayButton" }.Concat(commands).ToArray());
     }
 
-    internal static void InOrder(string output, params string[] parts)
-    {
-        int at = 0;
-        foreach (string part in parts)
-        {
-            int found = output.IndexOf(part, at, StringComparison.Ordinal);
-            Assert.True(found >= 0, "missing \"" + part + "\" (in order) in:\n" + output);
-            at = found + part.Length;
-        }
-    }
-
     [Fact]
     public void BattleStartShowsTheChallengeAndPlacesTheBuildingsOnceTheMarkersScaled()
     {
         // Level 2 has grind cards: six slots by rarity, the amount and a start button.
-        string grind = Battle(Saves("challenges1_21.json", Cleared(1)), "frames 5", "show Bases", "show BattleUICanvas/PauseButton",
+        string grind = Battle(HostRun.NewSaveFolder("challenges1_21.json", Cleared(1)), "frames 5", "show Bases", "show BattleUICanvas/PauseButton",
             "frames 25", "show", "click " + StartPanel + "StartBtn");
         Assert.DoesNotContain("Bases/", grind.Substring(0, grind.IndexOf("PauseButton/Label")));
-        InOrder(grind, "Bases/FACTORY/ProductionUI/ProductionText: Reload x1", "Bases/DEPOT/ProductionUI/ProductionText: Repair x1",
+        HostRun.AssertInOrder(grind, "Bases/FACTORY/ProductionUI/ProductionText: Reload x1", "Bases/DEPOT/ProductionUI/ProductionText: Repair x1",
             StartPanel + "ChallengeNameField: Level 2 - Harbour Siege",
             "(0)/NameText: Missile Ground damage", "(0)/RarityRareText: Rare", "(1)/NameText: Artillery Ammo", "(1)/RarityUncommonText: Uncommon",
             "(5)/NameText: Missile Regeneration", "(5)/RarityCommonText: Common", "qtyText: 1 - 3 cards", "StartBtn/Label: Start");
         Assert.DoesNotContain("cannot click", grind);
 
         // Level 13 is a Last Stand without grind cards: no start button.
-        string lastStand = Battle(Saves("challenges1_21.json", Cleared(12)), "frames 30", "show BattleUICanvas", "click " + StartPanel + "StartBtn");
+        string lastStand = Battle(HostRun.NewSaveFolder("challenges1_21.json", Cleared(12)), "frames 30", "show BattleUICanvas", "click " + StartPanel + "StartBtn");
         Assert.Contains(StartPanel + "ChallengeNameField: Last Stand 13 - Endless Night", lastStand);
         Assert.DoesNotContain("qtyText", lastStand);
         Assert.Contains("cannot click " + StartPanel + "StartBtn", lastStand);
@@ -82,11 +60,11 @@ public class BattleJobTests
         Assert.DoesNotContain("WeaponSelectionPanel", alone);
         Assert.DoesNotContain("WeaponPosition", alone);
 
-        string two = Battle(Saves("weaponcontroller1_21.json", "[1,5]", "upgrades1_21.json", Levels(BaseID.FLAK, (Up.GROUND, 2), (Up.AIR, 1))),
+        string two = Battle(HostRun.NewSaveFolder("weaponcontroller1_21.json", "[1,5]", "upgrades1_21.json", Levels(BaseID.FLAK, (Up.GROUND, 2), (Up.AIR, 1))),
             "frames 30", "show WeaponPosition (1)", "show WeaponPosition (2)", "show WeaponSelectionPanel",
             "click WeaponSelectionPanel/FLAK", "frames 5", "show WeaponSelectionPanel", "click WeaponSelectionPanel/ARTILLERY", "frames 2",
             "show", "tap 540 1000", "show RadarScanMask");
-        InOrder(two, "WeaponPosition (1)/BaseName: Position 1", "WeaponPosition (2)/BaseName: Position 2",
+        HostRun.AssertInOrder(two, "WeaponPosition (1)/BaseName: Position 1", "WeaponPosition (2)/BaseName: Position 2",
             "WeaponSelectionPanel/ARTILLERY/TextWeaponRank:  Lv. 0", "WeaponSelectionPanel/FLAK/TextWeaponRank:  Lv. 3",
             "[event] weaponSelected", "WeaponSelectionPanel/ARTILLERY/TextWeaponRank:  Lv. 0", "[event] weaponSelected",
             "Weapons/FLAK/WeaponCanvas/AmmoText: 8", "Weapons/ARTILLERY/WeaponCanvas/AmmoText: 6",
@@ -104,13 +82,13 @@ public class BattleJobTests
         string folder = HostRun.NewSaveFolder();
         string normal = Battle(folder, "frames 200", "show BattleUICanvas", "frames 95", "show BattleUICanvas",
             "click BattleUICanvas/WaveStartButton", "show FlyingText", "frames 1", "show BattleUICanvas", "frames 900", "show BattleUICanvas");
-        InOrder(normal, "WaveField: Wave 01/02", "NotificationField: Wave 1",
+        HostRun.AssertInOrder(normal, "WaveField: Wave 01/02", "NotificationField: Wave 1",
             "WaveNextField: Next wave in 3 sec", "WaveStartButton/Label: Start wave", "FlyingText(Clone): +150",
             "WaveField: Wave 02/02", "NotificationField: Wave 2", "MatchEndInfoTitle: Level cleared", "WaveBonusScore: +150");
         Assert.Contains("{\"achievementID\":\"WAVES_3\",\"achievementProgress\":2.0", HostRun.ReadSave(folder, "achievements1_21.json"));
 
         // A Last Stand loops its two waves in rounds.
-        string lastStand = Battle(Saves("challenges1_21.json", Cleared(12)), "frames 30", "click WeaponSelectionPanel/FLAK", "frames 5",
+        string lastStand = Battle(HostRun.NewSaveFolder("challenges1_21.json", Cleared(12)), "frames 30", "click WeaponSelectionPanel/FLAK", "frames 5",
             "click WeaponSelectionPanel/MISSILE", "frames 1500", "show BattleUICanvas");
         Assert.Contains("BattleUICanvas/WaveField: Wave 03\n", lastStand.Replace("\r", ""));
         Assert.DoesNotContain("MatchEndInfoTitle", lastStand);
@@ -123,7 +101,7 @@ public class BattleJobTests
         // The first enemy of wave 1 is where this shot lands.
         string output = Battle(folder, "frames 300", "tap 371 1165", "frames 38", "show FlyingText", "show BattleUICanvas/ScoreField",
             "frames 15", "show BattleUICanvas/ScoreField", "frames 30", "show BattleUICanvas/ScoreField");
-        InOrder(output, "[sound] Sounds/Explosion", "FlyingText(Clone): +20",
+        HostRun.AssertInOrder(output, "[sound] Sounds/Explosion", "FlyingText(Clone): +20",
             "ScoreField: 000001", "ScoreField: 000016", "ScoreField: 000020");
         Assert.Contains("\"credits\":20,", HostRun.ReadSave(folder, "currency1_21.json"));
     }
@@ -312,7 +290,7 @@ public class BattleRuleTests
             Assert.Equal((Artillery, 0), TapAndSee(780f, 500f));
             InProcessGame.Frames(30);
         });
-        BattleJobTests.InOrder(printed, "[sound] Sounds/WeaponSelect", "[sound] Sounds/WeaponFire", "[sound] Sounds/WeaponEmpty", "[sound] Sounds/Explosion");
+        HostRun.AssertInOrder(printed, "[sound] Sounds/WeaponSelect", "[sound] Sounds/WeaponFire", "[sound] Sounds/WeaponEmpty", "[sound] Sounds/Explosion");
 
         // Rockets fire five shells for one round.
         enemy.position = new Vector3(540f, 1600f, 0f);

@@ -19,33 +19,11 @@ public class GameJobTests
     const string Offer = "BattleUICanvas/GetMoreConsumablePanel";
     const string Overlay = "BattleUICanvas/PauseOverlay";
 
-    // Each part must be printed after the one before it.
-    static void AssertInOrder(string output, params string[] parts)
-    {
-        int at = 0;
-        foreach (string part in parts)
-        {
-            int found = output.IndexOf(part, at, StringComparison.Ordinal);
-            Assert.True(found >= 0, "missing after " + at + ": " + part + "\n" + output);
-            at = found + part.Length;
-        }
-    }
-
     // Always through the overload with the offline setting: with two or more commands the shorter
     // overload loses to it, and the first command would be taken as the offline setting.
     static string Run(string folder, params string[] commands)
     {
         return HostRun.Run(folder, commands);
-    }
-
-    static string Folder(params string[] fileAndJson)
-    {
-        string folder = HostRun.NewSaveFolder();
-        for (int i = 0; i < fileAndJson.Length; i += 2)
-        {
-            File.WriteAllText(Path.Combine(folder, fileAndJson[i]), fileAndJson[i + 1]);
-        }
-        return folder;
     }
 
     [Fact]
@@ -54,7 +32,7 @@ public class GameJobTests
         string folder = HostRun.NewSaveFolder();
         string output = Run(folder, "frames 30", "show");
 
-        AssertInOrder(output, "prefab_CurrencyPanel/CreditsText: 0", "prefab_CurrencyPanel/GoldText: 0",
+        HostRun.AssertInOrder(output, "prefab_CurrencyPanel/CreditsText: 0", "prefab_CurrencyPanel/GoldText: 0",
             "prefab_StoreBundles (0)/TextPackName: Daily pack", "prefab_StoreCredit (0)/TextPackName: Pile of credits",
             "prefab_StoreGold (0)/TextPackName: Pile of gold", "UpgradePack/TextCost: 1000",
             "prefab_achievement (0)/achievementOff/TextAchievementName: Survive 1 wave", "TextAchievementProgressionValue: 0%");
@@ -71,12 +49,12 @@ public class GameJobTests
     [Fact]
     public void WhatOneRunBoughtComesBackAtTheNextStart()
     {
-        string folder = Folder("currency1_21.json", "{\"credits\":0,\"gold\":50,\"creditsSpent\":0}");
+        string folder = HostRun.NewSaveFolder("currency1_21.json", "{\"credits\":0,\"gold\":50,\"creditsSpent\":0}");
         Run(folder, "frames 30", "click MenuUICanvas/CreditPacksFolder/prefab_StoreCredit (0)", "frames 2");
 
         string output = Run(folder, "frames 30", "show MenuUICanvas/prefab_CurrencyPanel");
 
-        AssertInOrder(output, "CreditsText: 1000", "GoldText: 40");
+        HostRun.AssertInOrder(output, "CreditsText: 1000", "GoldText: 40");
     }
 
     [Fact]
@@ -87,9 +65,9 @@ public class GameJobTests
             "slide " + Overlay + "/MusicSlider 0", "slide " + Overlay + "/SoundSlider 0.25", "show " + Overlay);
         string second = Run(folder, "frames 30", Play, "frames 60", "click BattleUICanvas/PauseButton", "show " + Overlay);
 
-        AssertInOrder(first, "MusicSlider/TextPourcentage: 50%", "SoundSlider/TextPourcentage: 50%",
+        HostRun.AssertInOrder(first, "MusicSlider/TextPourcentage: 50%", "SoundSlider/TextPourcentage: 50%",
             "MusicSlider/TextPourcentage: 0%", "SoundSlider/TextPourcentage: 25%");
-        AssertInOrder(second, "MusicSlider/TextPourcentage: 0%", "SoundSlider/TextPourcentage: 25%");
+        HostRun.AssertInOrder(second, "MusicSlider/TextPourcentage: 0%", "SoundSlider/TextPourcentage: 25%");
         Assert.Equal("{\"musicVolume\":0.0,\"soundVolume\":0.25}", HostRun.ReadSave(folder, "audioSettings1_21.json"));
     }
 
@@ -102,7 +80,7 @@ public class GameJobTests
             "click " + EndPanel + "/MenuButton", "frames 40", "show BattleUICanvas/PrizePanel", "click " + EndPanel + "/MenuButton",
             "frames 2", "show MenuUICanvas/prefab_CurrencyPanel");
 
-        AssertInOrder(won, "[sound] Sounds/MatchWon", "MatchEndInfoTitle: Level cleared", "KillScore: +110",
+        HostRun.AssertInOrder(won, "[sound] Sounds/MatchWon", "MatchEndInfoTitle: Level cleared", "KillScore: +110",
             "OneStarRewardPanel/PrizeVisible/PrizeText: + 10", "OneStarRewardPanel/ObjectiveOn",
             "TwoStarRewardPanel/PrizeVisible/PrizeText: + 2", "TwoStarRewardPanel/ObjectiveOn",
             "ThreeStarRewardPanel/PrizeVisible/PrizeText: + 1000", "ThreeStarRewardPanel/ObjectiveOn",
@@ -115,11 +93,11 @@ public class GameJobTests
         // The Last Stand, played without a tap until the bases fall, then retried and retreated from
         // after one round: its first star is already owned, so it shows Won instead of the prize.
         string select = "click WeaponSelectionPanel/ARTILLERY\nframes 30\nclick WeaponSelectionPanel/FLAK";
-        folder = Folder("challenges1_21.json", JsonConvert.SerializeObject(BattleRuleTests.Cleared(12)));
+        folder = HostRun.NewSaveFolder("challenges1_21.json", JsonConvert.SerializeObject(BattleRuleTests.Cleared(12)));
         string lastStand = Run(folder, "frames 30", Play, "frames 60", select, "frames 7000", "show " + EndPanel,
             "click " + EndPanel + "/RetryButton", "frames 60", select, "frames 1500", "back", "back", "show " + EndPanel);
 
-        AssertInOrder(lastStand, "[sound] Sounds/MatchWon", "MatchEndInfoTitle: Wave ", "RetryButton/Label: Retry",
+        HostRun.AssertInOrder(lastStand, "[sound] Sounds/MatchWon", "MatchEndInfoTitle: Wave ", "RetryButton/Label: Retry",
             "OneStarRewardPanel/PrizeVisible/PrizeText: + 10", "ThreeStarRewardPanel/PrizeVisible/PrizeText: + 1000",
             "ThreeStarRewardPanel/ObjectiveOn", "MatchEndInfoTitle: Wave ", "RetryButton/Label: Retry",
             "LastStandBonusAmount: +250", "OneStarRewardPanel/PrizeWon: Won", "TwoStarRewardPanel/ObjectiveOff", "TotalGold: +0");
@@ -137,7 +115,7 @@ public class GameJobTests
             "click BattleUICanvas/PauseButton", "click " + Overlay + "/AbortButton", title, "back", "frames 2", "show MenuUICanvas/PlayButton",
             Play, "frames 60", "back", "back", title, "click " + EndPanel + "/MenuButton", "frames 2", "show MenuUICanvas/PlayButton");
 
-        AssertInOrder(output, "PauseOverlay/ChallengeNamePauseField: Level 1 - Outskirts", "MusicSlider/TextPourcentage: 50%",
+        HostRun.AssertInOrder(output, "PauseOverlay/ChallengeNamePauseField: Level 1 - Outskirts", "MusicSlider/TextPourcentage: 50%",
             "ContinueButton/Label: Continue", "AbortButton/Label: Abort", "TextVersion: Version: 1.21",
             "PauseOverlay/ChallengeNamePauseField: Level 1 - Outskirts", "[sound] Sounds/MatchLost",
             "MatchEndInfoTitle: Retreat", "MenuButton/Label: Menu", "RetryButton/Label: Retry",
@@ -152,7 +130,7 @@ public class GameJobTests
     [Fact]
     public void EmptyConsumableOffersAnAdOrTwentyGoldOncePerMatch()
     {
-        string folder = Folder("consumables1_21.json", "[0,0,0,0,0]", "currency1_21.json", "{\"credits\":0,\"gold\":20,\"creditsSpent\":0}");
+        string folder = HostRun.NewSaveFolder("consumables1_21.json", "[0,0,0,0,0]", "currency1_21.json", "{\"credits\":0,\"gold\":20,\"creditsSpent\":0}");
         string output = Run(folder, "frames 30", Play, "frames 60", "tap 540 900", "frames 20", "tap 540 900", "frames 20",
             "tap 540 900", "frames 1", "show RadarScanMask", Consumable + "(2)", "frames 1", "show " + Offer, "frames 300",
             "click " + Offer + "/GetMoreOverlay/Watch", "frames 35", "show RadarScanMask", "show " + Offer,
@@ -164,18 +142,18 @@ public class GameJobTests
         // Three shots leave 3 rounds; the watched Reload refills quickly; the paused battle started
         // no wave while the offer was open; Oh Shit bought for 20 gold scores the kills; the retried
         // match offers the Reload again.
-        AssertInOrder(output, "AmmoText: 3", "GoldAvailable: 20", "Rewarded Ad", "AmmoText: 13", "[sound] Sounds/NewWave",
+        HostRun.AssertInOrder(output, "AmmoText: 3", "GoldAvailable: 20", "Rewarded Ad", "AmmoText: 13", "[sound] Sounds/NewWave",
             "Buy/Text: 20", "GoldAvailable: 20", "modifyGold", "ScoreField: 0000", "GoldAvailable: 0");
         Assert.Equal(3, output.Split("GoldAvailable").Length - 1);
         Assert.DoesNotContain("ScoreField: 000000", output);
         Assert.DoesNotContain("cannot", output);
         Assert.Contains("\"gold\":0", HostRun.ReadSave(folder, "currency1_21.json"));
 
-        folder = Folder("consumables1_21.json", "[0,0,0,0,0]", "currency1_21.json", "{\"credits\":0,\"gold\":19,\"creditsSpent\":0}");
+        folder = HostRun.NewSaveFolder("consumables1_21.json", "[0,0,0,0,0]", "currency1_21.json", "{\"credits\":0,\"gold\":19,\"creditsSpent\":0}");
         string poor = HostRun.RunOffline(folder, new[] { "frames 30", Play, "frames 60", Consumable + "(2)", "frames 1", "show " + Offer,
             "click " + Offer + "/GetMoreOverlay/Watch", "click " + Offer + "/GetMoreOverlay/Buy" });
 
-        AssertInOrder(poor, "GoldAvailable: 19", "cannot click " + Offer + "/GetMoreOverlay/Watch", "cannot click " + Offer + "/GetMoreOverlay/Buy");
+        HostRun.AssertInOrder(poor, "GoldAvailable: 19", "cannot click " + Offer + "/GetMoreOverlay/Watch", "cannot click " + Offer + "/GetMoreOverlay/Buy");
     }
 }
 

@@ -11,9 +11,29 @@ using Xunit;
 /// </summary>
 public static class HostRun
 {
-    public static string NewSaveFolder()
+    /// <summary>
+    /// A new save folder, holding first the given files of the game's own (name, then JSON).
+    /// </summary>
+    public static string NewSaveFolder(params string[] fileAndJson)
     {
-        return Directory.CreateTempSubdirectory("game-saves-").FullName;
+        string folder = Directory.CreateTempSubdirectory("game-saves-").FullName;
+        for (int i = 0; i < fileAndJson.Length; i += 2)
+        {
+            File.WriteAllText(Path.Combine(folder, fileAndJson[i]), fileAndJson[i + 1]);
+        }
+        return folder;
+    }
+
+    // Each part must be printed after the one before it.
+    public static void AssertInOrder(string output, params string[] parts)
+    {
+        int at = 0;
+        foreach (string part in parts)
+        {
+            int found = output.IndexOf(part, at, StringComparison.Ordinal);
+            Assert.True(found >= 0, "missing \"" + part + "\" (in order) in:\n" + output);
+            at = found + part.Length;
+        }
     }
 
     /// <summary>

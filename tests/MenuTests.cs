@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
@@ -22,13 +21,6 @@ static class MenuKit
     public static string Menu(string folder, params string[] commands)
     {
         return HostRun.Run(folder, new[] { "frames 60" }.Concat(commands).ToArray());
-    }
-
-    public static string FolderWith(string file, string json)
-    {
-        string folder = HostRun.NewSaveFolder();
-        File.WriteAllText(Path.Combine(folder, file), json);
-        return folder;
     }
 
     public static JToken Save(string folder, string file)
@@ -87,7 +79,7 @@ public class MenuJobTests
     [Fact]
     public void Job2_ShortBalanceShowsTheMissingAmountAndTakesNothing()
     {
-        string folder = MenuKit.FolderWith("currency1_21.json", "{\"credits\":1000,\"gold\":20,\"creditsSpent\":0}");
+        string folder = HostRun.NewSaveFolder("currency1_21.json", "{\"credits\":1000,\"gold\":20,\"creditsSpent\":0}");
         string output = MenuKit.Menu(folder, "click " + Std + "(2)", "show " + Canvas + "NotEnoughCurrencyPopup",
             "click " + Std + "(3)", "frames 2", "show " + Canvas + "NotEnoughCurrencyPopup", "show " + Canvas + "prefab_CurrencyPanel");
 
@@ -117,8 +109,8 @@ public class MenuJobTests
         Assert.Contains("cannot click " + Canvas + "GoldPacksFolder/prefab_StoreGold (0)", output);
 
         // Four cleared challenges unlock Laser at this start: its pack is bought, then is short of credits.
-        string folder = MenuKit.FolderWith("challenges1_21.json", Newtonsoft.Json.JsonConvert.SerializeObject(BattleRuleTests.Cleared(4)));
-        File.WriteAllText(Path.Combine(folder, "currency1_21.json"), "{\"credits\":1500,\"gold\":0,\"creditsSpent\":0}");
+        string folder = HostRun.NewSaveFolder("challenges1_21.json", Newtonsoft.Json.JsonConvert.SerializeObject(BattleRuleTests.Cleared(4)),
+            "currency1_21.json", "{\"credits\":1500,\"gold\":0,\"creditsSpent\":0}");
         string unlocked = MenuKit.Menu(folder, "show " + Canvas + "UnlockedWeaponPopup", "click " + Canvas + "StandardPacksFolder/prefab_StoreWeapon (4)",
             "frames 2", "click " + Canvas + "StandardPacksFolder/prefab_StoreWeapon (4)", "show " + Canvas + "NotEnoughCurrencyPopup");
         Assert.Contains("PopupText: Flak unlocked at level 1! | Missile unlocked at level 2! | Laser unlocked at level 4!", unlocked);
@@ -130,8 +122,7 @@ public class MenuJobTests
     [Fact]
     public void Job4_BuyingWithCreditsAndGoldTakesThePriceAndOpensThePacks()
     {
-        string folder = MenuKit.FolderWith("currency1_21.json", "{\"credits\":3000,\"gold\":60,\"creditsSpent\":0}");
-        File.WriteAllText(Path.Combine(folder, "consumables1_21.json"), "[0,0,0,0,0]");
+        string folder = HostRun.NewSaveFolder("currency1_21.json", "{\"credits\":3000,\"gold\":60,\"creditsSpent\":0}", "consumables1_21.json", "[0,0,0,0,0]");
         string output = MenuKit.Menu(folder, "click " + Std + "(2)", "show " + Canvas + "PrizePanel",
             "click " + Std + "(3)", "frames 2", "show " + Canvas + "PrizePanel", "show " + Canvas + "prefab_CurrencyPanel");
 
@@ -167,7 +158,7 @@ public class MenuJobTests
     [Fact]
     public void Job10_ACompletedAchievementIsClaimedFromItsSlot()
     {
-        string folder = MenuKit.FolderWith("achievements1_21.json", "[{\"achievementID\":\"WAVES_1\",\"achievementProgress\":1,\"hasClaimedReward\":false}]");
+        string folder = HostRun.NewSaveFolder("achievements1_21.json", "[{\"achievementID\":\"WAVES_1\",\"achievementProgress\":1,\"hasClaimedReward\":false}]");
         string slot = Canvas + "AchievementsFolder/prefab_achievement ";
         string output = MenuKit.Menu(folder, "show " + Canvas + "AchievementsFolder", "click " + slot + "(1)", "click " + slot + "(0)",
             "frames 2", "show " + slot + "(0)", "show " + Canvas + "PrizePanel", "show " + Canvas + "prefab_CurrencyPanel");
