@@ -557,8 +557,8 @@ public class WaveController : UnitySingleton<WaveController>
 			// as rare, 11 to 15 as uncommon, and anything higher as common.
 			grindCardRarities							= grindCardRarities.OrderBy(ob => ob.rarity).ToArray();
 			
-			// Six reward slots are filled in order from the sorted list.
-			for ( int cardIndex = 0; cardIndex < 6; cardIndex++ )
+			// Up to six reward slots are filled in order from the sorted list.
+			for ( int cardIndex = 0; cardIndex < 6 && cardIndex < grindCardRarities.Length; cardIndex++ )
 			{
 				GameObject rewardDescription			= GameUtils.GetChildGameObject(grindCardsPanel, "rewardDescription (" + cardIndex + ")", true);
 				GameUtils.GetChildGameObject(rewardDescription, "cardIcon", true).GetComponent<Image>().sprite = GameUtils.GetGrindCardWeaponIcon(grindCardRarities[cardIndex].weaponID);

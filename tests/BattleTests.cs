@@ -219,6 +219,18 @@ public class BattleRuleTests
     }
 
     [Fact]
+    public void FewerGrindCardsThanSlotsFillTheFirstSlotsAndTheBattleStarts()
+    {
+        InProcessGame.Start();
+        ChallengeController.Instance.LoadChallenges(Cleared(1));
+        ChallengeData level2 = ChallengeController.Instance.GetCurrentChallengeData();
+        level2.grindCardRarities = level2.grindCardRarities.Take(3).ToArray();
+        string printed = InProcessGame.Printed(() => InProcessGame.Load("Battle", 20));
+        Assert.DoesNotContain("[exception]", printed);
+        Assert.Equal("Laser Air damage", TextAt("BattleUICanvas/ChallengeStartContainer/ChallengeStartPanel/RewardWindow (1)/rewardDescription (2)/NameText"));
+    }
+
+    [Fact]
     public void BoostsMultiplyDamageProjectileSpeedAndRegeneration()
     {
         StartBattle(0, new[] { Artillery });
