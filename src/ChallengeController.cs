@@ -228,7 +228,7 @@ public class ChallengeController : UnitySingleton<ChallengeController>
         return GetCurrentChallenge().GetChallengeData();
     }
 
-    public ChallengeData.WaveData2[] GetCurrentChallengeWavesData()
+    public ChallengeData.WaveData[] GetCurrentChallengeWavesData()
     {
         return GetCurrentChallengeData().waves;
     }

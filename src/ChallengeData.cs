@@ -14,7 +14,7 @@ public class ChallengeData : ScriptableObject
     }
 
     [Serializable]
-    public class WaveData2
+    public class WaveData
     {
         public int enemyCount;
         public int bossCount;
@@ -51,7 +51,7 @@ public class ChallengeData : ScriptableObject
     public int weaponLvlLimit = -1;
     public EChallengeType type;
     public GameUtils.EGameDifficulty difficulty;
-    public WaveData2[] waves;
+    public WaveData[] waves;
     public float timeBetweenWaves;
     public GrindCardRarity[] grindCardRarities = new GrindCardRarity[0];
     public int grindCardMaxAmount;

@@ -117,7 +117,7 @@ public class EnemyController : UnitySingleton<EnemyController>
     /// Queues the wave's enemies (the air share interleaved, bosses last) and spreads their spawns
     /// over the wave's duration.
     /// </summary>
-    public void SetWaveEnemies(ChallengeData.WaveData2 wave)
+    public void SetWaveEnemies(ChallengeData.WaveData wave)
     {
         for (int i = 0; i < wave.enemyCount; ++i)
         {

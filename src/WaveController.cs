@@ -47,7 +47,7 @@ public class WaveController : UnitySingleton<WaveController>
 	private bool 									isSceneInitialized					= false;
 	
 	// waves data (challenge specific)
-	private ChallengeData.WaveData2[] 				wavesData;
+	private ChallengeData.WaveData[] 				wavesData;
 	private ChallengeData.EChallengeType 			currentChallengeType;
 	private int 									amountOfBases;	
 	private float 									allBasesHealth;
