@@ -258,81 +258,81 @@ public class AudioManager : UnitySingleton<AudioManager> {
     /// </summary>
     public void PlaySound(ESoundType soundType)
     {
-        AudioClip Sound = null;
+        AudioClip sound = null;
 
 
         switch(soundType) {
             case ESoundType.NewWave: {
-                    Sound = newWaveSound;
+                    sound = newWaveSound;
                     break;
                 }
             case ESoundType.NewEnemySpawn: {
-                    Sound = newEnemySpawnSound;
+                    sound = newEnemySpawnSound;
                     break;
                 }
             case ESoundType.Explosion: {
-                    Sound = explosionSound;
+                    sound = explosionSound;
                     break;
                 }
             case ESoundType.MissileAlert: {
-                    Sound = missileAlertSound;
+                    sound = missileAlertSound;
                     break;
                 }
             case ESoundType.LootCollect: {
-                    Sound = lootCollectSound;
+                    sound = lootCollectSound;
                     break;
                 }
             case ESoundType.BaseHit: {
-                    Sound = baseHitSound;
+                    sound = baseHitSound;
                     break;
                 }
             case ESoundType.BaseDestroy: {
-                    Sound = baseDestroySound;
+                    sound = baseDestroySound;
                     break;
                 }
             case ESoundType.MatchWon: {
-                    Sound = matchWonSound;
+                    sound = matchWonSound;
                     break;
                 }
             case ESoundType.MatchLost: {
-                    Sound = matchLostSound;
+                    sound = matchLostSound;
                     break;
                 }
             case ESoundType.ConsumableProduced: {
-                    Sound = consumableProducedSound;
+                    sound = consumableProducedSound;
                     break;
                 }
             case ESoundType.RadarScan: {
-                    Sound = radarScanSound;
+                    sound = radarScanSound;
                     break;
                 }
             case ESoundType.WeaponSelect: {
-                    Sound = weaponSelectSound;
+                    sound = weaponSelectSound;
                     break;
                 }
             case ESoundType.OpenPrize: {
-                    Sound = openPrizeSound;
+                    sound = openPrizeSound;
                     break;
                 }
             case ESoundType.OpenPack: {
-                    Sound = this.openPackSound;
+                    sound = this.openPackSound;
                     break;
                 }
             case ESoundType.OpenPackCardIn: {
-                    Sound = this.openPackCardInSound;
+                    sound = this.openPackCardInSound;
                     break;
                 }
             case ESoundType.SpecialAlert: {
-                    Sound = this.specialAlertSound;
+                    sound = this.specialAlertSound;
                     break;
                 }
             case ESoundType.RadarScanJammed: {
-                    Sound = this.radarScanJammedSound;
+                    sound = this.radarScanJammedSound;
                     break;
                 }
         }
 
-        this.soundPlayer.PlayOneShot(Sound);
+        this.soundPlayer.PlayOneShot(sound);
     }
 
     public void PlayMenuMusic()

@@ -144,12 +144,12 @@ public class CardsController : UnitySingleton<CardsController>
 
         for (int i = 0; i < (int)EWeaponUpgrade.COUNT; i++)
         {
-            float weirdPercentage = levelChancesToGetUpgrade[i] - minOfLevels;
+            float weightAboveMinimum = levelChancesToGetUpgrade[i] - minOfLevels;
             // Normalises the weights above the minimum. E.g. weights 5,3,3 give min 3, denominator
             // 2, shares 1,0,0. When all weights are equal the denominator is 0, so the plain
             // rarity is used instead.
             float denominator = sumOfLevels - minOfLevels * levelChancesToGetUpgrade.Count;
-            float percentageOfCardsLevel = denominator > 0 ? weirdPercentage / denominator : rarityData.weaponUpgradeCardsRarities[i] / 100.0f;
+            float percentageOfCardsLevel = denominator > 0 ? weightAboveMinimum / denominator : rarityData.weaponUpgradeCardsRarities[i] / 100.0f;
             // The final chance is the mean of the configured rarity and the level-based share, so
             // it still sums to 1 when both inputs do.
             levelPercentages.Insert(i, (rarityData.weaponUpgradeCardsRarities[i] / 100.0f + percentageOfCardsLevel) / 2);
@@ -276,7 +276,7 @@ public class CardsController : UnitySingleton<CardsController>
 
             BaseID weaponID;
             EWeaponUpgrade weaponUpgrade = specificWeaponUpgrade;
-            int w = 0;
+            int tries = 0;
 
             do
             {
@@ -298,17 +298,17 @@ public class CardsController : UnitySingleton<CardsController>
                 if (GetAmountOfCardsToMaxOut(weaponID, weaponUpgrade) > 0)
                     break;
 
-                w++;
+                tries++;
 
                 // After 1000 tries the last roll is granted anyway, even if that upgrade needs no
                 // more cards.
-                if (w == 1000)
+                if (tries == 1000)
                 {
                     UnityEngine.Debug.LogWarning("Something went wrong with rolling the weapon upgrades. " +
                         "There\'s a high possibility that the player tried to roll a weapon upgrade card when having full upgrades.");
                 }
             }
-            while (w < 1000);
+            while (tries < 1000);
 
             WeaponCard card = new WeaponCard();
             card.weaponID = weaponID;

@@ -332,9 +332,9 @@ public class PackController : UnitySingleton<PackController> {
     /// The store price comes from PurchaseController as a display string. An empty result disables
     /// the button and shows the "not available" text instead of a price.
     /// </summary>
-    private void SetCashButton(Button button, GameObject container, PackData packsGoldData)
+    private void SetCashButton(Button button, GameObject container, PackData packData)
     {
-        var price = PurchaseController.Instance.GetProductPrice(packsGoldData.productData.storeIdInternal);
+        var price = PurchaseController.Instance.GetProductPrice(packData.productData.storeIdInternal);
         if (!string.IsNullOrEmpty(price))
         {
             button.interactable = true;
@@ -520,8 +520,8 @@ public class PackController : UnitySingleton<PackController> {
                 bool interactibility = UnitySingleton<AdvertismentController>.Instance.AdvertismentReady() && UnitySingleton<AdvertismentController>.Instance.CanWatchAdForRewardType(rewardType);
 
                 packStandardBuyButtons[i].interactable = interactibility;
-                GameObject WATCH_AD_OBJECT = GameUtils.GetChildGameObject(packStandardBuyButtons[i].gameObject, "PriceWatchAd", true);
-                Text watchAdText = GameUtils.GetChildGameObject(WATCH_AD_OBJECT, "TextPrice", true).GetComponent<Text>();
+                GameObject watchAdObject = GameUtils.GetChildGameObject(packStandardBuyButtons[i].gameObject, "PriceWatchAd", true);
+                Text watchAdText = GameUtils.GetChildGameObject(watchAdObject, "TextPrice", true).GetComponent<Text>();
                 if(!interactibility) {
                     // Time display rules: one minute or more shows whole minutes. Under a minute
                     // with seconds left shows seconds. Zero or less shows the "not available"
@@ -553,8 +553,8 @@ public class PackController : UnitySingleton<PackController> {
                 bool interactibility = UnitySingleton<DailyController>.Instance.CanOpenDailyForRewardType(rewardType);
 
                 packStandardBuyButtons[i].interactable = interactibility;
-                GameObject DAILY_FREE_OBJECT = GameUtils.GetChildGameObject(packStandardBuyButtons[i].gameObject, "PriceDailyFree", true);
-                Text dailyFreeText = GameUtils.GetChildGameObject(DAILY_FREE_OBJECT, "TextPrice", true).GetComponent<Text>();
+                GameObject dailyFreeObject = GameUtils.GetChildGameObject(packStandardBuyButtons[i].gameObject, "PriceDailyFree", true);
+                Text dailyFreeText = GameUtils.GetChildGameObject(dailyFreeObject, "TextPrice", true).GetComponent<Text>();
                 if(!interactibility) {
                     if(UnitySingleton<DailyController>.Instance.TimeUntilNextDaily(rewardType, GameUtils.ETimeType.Hours) < 1) {
                         if(UnitySingleton<DailyController>.Instance.TimeUntilNextDaily(rewardType, GameUtils.ETimeType.Minutes) < 1) {
@@ -856,8 +856,8 @@ public class PackController : UnitySingleton<PackController> {
     /// cards 2 + 2*1 = 4. Consumables stay at 3.
     /// </summary>
     private void AdjustWatchAdPacks() {
-        int challengeCampaign = UnitySingleton<ChallengeController>.Instance.GetChallengeProgressionIndex();
-        int currCampaign = Mathf.FloorToInt(challengeCampaign / 12f);
+        int challengeProgression = UnitySingleton<ChallengeController>.Instance.GetChallengeProgressionIndex();
+        int currCampaign = Mathf.FloorToInt(challengeProgression / 12f);
 
         for(int i = 0; i < packsStandardData.Length; i++) {
             if(packsStandardData[i].currencyType == GameUtils.ECurrencyType.WatchAd) {
@@ -899,8 +899,8 @@ public class PackController : UnitySingleton<PackController> {
     public void LoadPackData(PackSaveData remotePackData) {
         if (remotePackData == null)
         {
-            Exception bugException = JsonUtils<PackSaveData>.Load("packdata1_21.json", out packSaveData, GameUtils.ELoadType.DynamicData);
-            if (bugException != null && bugException.GetType() == typeof(FileLoadException))
+            Exception exception = JsonUtils<PackSaveData>.Load("packdata1_21.json", out packSaveData, GameUtils.ELoadType.DynamicData);
+            if (exception != null && exception.GetType() == typeof(FileLoadException))
             {
                 ResetPackData();
             }

@@ -1130,18 +1130,18 @@ public class WaveController : UnitySingleton<WaveController>
 		                                                : LocalizationManager.MISSION_THIRD_OBJECTIVE_DESC_TEXT;
 		GameUtils.GetChildGameObject(star3ObjectivePanel, "ObjectiveDesc", true).GetComponent<LocalizedText>().LocalizedTextID = star3Objective;
 		
-		int			cardSpecial							= cardReward + grindCardAmount;
+		int			totalCards							= cardReward + grindCardAmount;
 		// The total adds the match earnings, the three-star credit prize and the Last Stand bonus.
 		// Each of these is 0 when not earned.
-		int 		creditSpecial						= matchEarnedTotalCredits + creditBonus + lastStandBonus;
-		int			goldSpecial							= matchEarnedTotalGold + goldReward;
+		int 		totalCredits						= matchEarnedTotalCredits + creditBonus + lastStandBonus;
+		int			totalGold							= matchEarnedTotalGold + goldReward;
 		GameObject matchEndTotalRewardPanel				= GameUtils.GetChildGameObject(matchEndPanel, "TotalRewardPanel", false);
 		GameUtils.GetChildGameObject(matchEndTotalRewardPanel, "TotalCredit", false).GetComponent<Text>().text 
-													= "+" + creditSpecial;
+													= "+" + totalCredits;
 		GameUtils.GetChildGameObject(matchEndTotalRewardPanel, "TotalGold", false).GetComponent<Text>().text 
-													= "+" + goldSpecial;
+													= "+" + totalGold;
 		GameUtils.GetChildGameObject(matchEndTotalRewardPanel, "TotalCards", false).GetComponent<Text>().text 
-													= "+" + cardSpecial;
+													= "+" + totalCards;
 		
 		GameObject lastStandPointsPanel					= GameUtils.GetChildGameObject(matchEndPanel, "LastStandPanel", false);
 		lastStandPointsPanel.SetActive(lastStandMode);
@@ -1153,9 +1153,9 @@ public class WaveController : UnitySingleton<WaveController>
 			GameEvent gameEvent 							= new GameEvent("lastStand")
 				.AddParam("sceneName", SceneManager.GetActiveScene().name)
 				.AddParam("stars", totalStars)
-				.AddParam("gold", goldSpecial)
-				.AddParam("credits", creditSpecial)
-				.AddParam("cards", cardSpecial)
+				.AddParam("gold", totalGold)
+				.AddParam("credits", totalCredits)
+				.AddParam("cards", totalCards)
 				.AddParam("waveNumber", currentWaveNumber)
 				.AddParam("score", currentScore)
 				.AddParam("timePlayed", (int)timePlayed);

@@ -789,11 +789,11 @@ public class WeaponController : UnitySingleton<WeaponController>
 			return position;
 		}
 
-		int neverInfinity = 5;
+		int maxTries = 5;
 		var spreadPos = position;
 		// At most five tries. If every try lands outside the play area, the shell uses the
 		// unspread point.
-		for (int i = 0; i < neverInfinity; ++i) {
+		for (int i = 0; i < maxTries; ++i) {
 			var randomMagnitude = UnityEngine.Random.Range(60.000004f * PlayfieldController.Instance.WidthScale / 4f, 60.000004f * PlayfieldController.Instance.WidthScale);
 			var randomDir = UnityEngine.Random.Range(0f, 360f);
 			var dir = Quaternion.AngleAxis(randomDir, Vector3.forward) * Vector3.up * randomMagnitude;
@@ -860,17 +860,17 @@ public class WeaponController : UnitySingleton<WeaponController>
     }
 
     public GameObject GetTargetMarkerFromPool() {
-        GameObject projectile = null;
+        GameObject targetMarker = null;
         if (inactiveTargetMarkers.Count > 0) {
-            projectile = inactiveTargetMarkers.Dequeue();
-            projectile.SetActive(true);
-            return projectile;
+            targetMarker = inactiveTargetMarkers.Dequeue();
+            targetMarker.SetActive(true);
+            return targetMarker;
         }
 
-        projectile = (GameObject) Instantiate(Resources.Load("ProjectileTargetMarker"));
-        projectile.transform.parent = targetMarkerContainer.transform;
+        targetMarker = (GameObject) Instantiate(Resources.Load("ProjectileTargetMarker"));
+        targetMarker.transform.parent = targetMarkerContainer.transform;
 
-        return projectile;
+        return targetMarker;
     }
 
     public void PutExplosionToPool(GameObject explosion) {
