@@ -126,7 +126,7 @@ public class CardsController : UnitySingleton<CardsController>
 
         for (int i = 0; i < (int)EWeaponUpgrade.COUNT; i++)
         {
-            EWeaponUpgrade upgrade = (EWeaponUpgrade)(i);
+            EWeaponUpgrade upgrade = (EWeaponUpgrade)i;
             // Weight is the levels still missing out of 10, minus levels the unspent cards could
             // already buy, so nearly maxed upgrades roll less often.
             int level = 10 - UpgradeController.Instance.GetWeaponUpgradeLevel(weaponID, upgrade);

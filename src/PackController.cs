@@ -392,7 +392,7 @@ public class PackController : UnitySingleton<PackController> {
         }
 
         // This shows the currency amount of a single pack. packRewardAmount is not applied here.
-        GameUtils.GetChildGameObject(packBuyGO, "TextQty", true).GetComponent<Text>().text = packData.packRewardData.currencyAmount.ToString() + string.Empty;
+        GameUtils.GetChildGameObject(packBuyGO, "TextQty", true).GetComponent<Text>().text = packData.packRewardData.currencyAmount.ToString();
         
         // The discount tag appears only when this pack gives more currency per price than pack 0
         // of its tab. The shown figure is (1 - value/base) * 100, rounded to the nearest 5. For

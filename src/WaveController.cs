@@ -270,7 +270,7 @@ public class WaveController : UnitySingleton<WaveController>
 
 		UnitySingleton<FlowStateController>.Instance.RegisterBackButton(PauseOn);
 	
-		battleCanvas 									= GameObject.Find("BattleUICanvas") as GameObject;
+		battleCanvas 									= GameObject.Find("BattleUICanvas");
 	
 		// Update Top UI
 		waveTextField 									= GameUtils.GetChildGameObject(battleCanvas, "WaveField", false).GetComponent<Text>();
@@ -546,7 +546,7 @@ public class WaveController : UnitySingleton<WaveController>
 			// - 3".
 			if ( grindCardAmount > 1 )
 			{
-				grindCardRewardAmountText.text			= "1" + " - " + grindCardAmount + " " + UnitySingleton<LocalizationManager>.Instance.GetLocalizedString(LocalizationManager.CARDS_TEXT);
+				grindCardRewardAmountText.text			= "1 - " + grindCardAmount + " " + UnitySingleton<LocalizationManager>.Instance.GetLocalizedString(LocalizationManager.CARDS_TEXT);
 			}
 			else
 			{
@@ -655,7 +655,7 @@ public class WaveController : UnitySingleton<WaveController>
 			.AddParam("sceneName", SceneManager.GetActiveScene().name)
 			.AddParam("challengeLevel", UnitySingleton<ChallengeController>.Instance.CurrentLevel)
 			.AddParam("challengeNumber", UnitySingleton<ChallengeController>.Instance.GetCurrentChallenge().GetChallengeNumber())
-			.AddParam("challengeDifficulty", ((GameUtils.EGameDifficulty)UnitySingleton<ChallengeController>.Instance.GetCurrentChallengeDifficulty()).ToString()
+			.AddParam("challengeDifficulty", UnitySingleton<ChallengeController>.Instance.GetCurrentChallengeDifficulty().ToString()
 			         );
 		
 		DDNA.Instance.RecordEvent(gameEvent);
@@ -934,7 +934,7 @@ public class WaveController : UnitySingleton<WaveController>
 				.AddParam("sceneName", SceneManager.GetActiveScene().name)
 				.AddParam("challengeLevel", UnitySingleton<ChallengeController>.Instance.CurrentLevel)
 				.AddParam("challengeNumber", UnitySingleton<ChallengeController>.Instance.GetCurrentChallenge().GetChallengeNumber())
-				.AddParam("challengeDifficulty", ((GameUtils.EGameDifficulty)UnitySingleton<ChallengeController>.Instance.GetCurrentChallengeDifficulty()).ToString()
+				.AddParam("challengeDifficulty", UnitySingleton<ChallengeController>.Instance.GetCurrentChallengeDifficulty().ToString()
 				         );
 			
 			DDNA.Instance.RecordEvent(gameEvent);
@@ -1145,7 +1145,7 @@ public class WaveController : UnitySingleton<WaveController>
 		
 		GameObject lastStandPointsPanel					= GameUtils.GetChildGameObject(matchEndPanel, "LastStandPanel", false);
 		lastStandPointsPanel.SetActive(lastStandMode);
-		GameUtils.GetChildGameObject(lastStandPointsPanel, "ScoreText", false).GetComponent<UnityEngine.UI.Text>().text = currentScore.ToString() ;
+		GameUtils.GetChildGameObject(lastStandPointsPanel, "ScoreText", false).GetComponent<Text>().text = currentScore.ToString() ;
 		
 		if ( lastStandMode )
 		{
@@ -1261,14 +1261,14 @@ public class WaveController : UnitySingleton<WaveController>
 	
 	private void MusicSliderValueChanged()
 	{
-		GameUtils.GetChildGameObject(musicSlider.transform.parent.gameObject , "TextPourcentage", false).GetComponent<UnityEngine.UI.Text>().text 
+		GameUtils.GetChildGameObject(musicSlider.transform.parent.gameObject , "TextPourcentage", false).GetComponent<Text>().text 
 													= ((int)(musicSlider.value*100)).ToString() + "%";
 		UnitySingleton<AudioManager>.Instance.SetMusicVolume(musicSlider.value);
 	}
 	
 	private void SoundSliderValueChanged()
 	{
-		GameUtils.GetChildGameObject(soundSlider.transform.parent.gameObject , "TextPourcentage", false).GetComponent<UnityEngine.UI.Text>().text 
+		GameUtils.GetChildGameObject(soundSlider.transform.parent.gameObject , "TextPourcentage", false).GetComponent<Text>().text 
 													= ((int)(soundSlider.value*100)).ToString() + "%";
 		UnitySingleton<AudioManager>.Instance.SetSoundVolume(soundSlider.value);
 	}

@@ -424,9 +424,9 @@ public class WeaponController : UnitySingleton<WeaponController>
                 Debug.Log("Unlocked FirePower Achievement");
             });
 
-            // Six is the number of weapon IDs seeded in Awake, so this achievement needs every
-            // weapon unlocked.
-            if (unlockedWeapons.Count >= 6) {
+            // SUPPORTCOUNT is the number of weapon IDs, so this achievement needs every weapon
+            // unlocked.
+            if (unlockedWeapons.Count >= (int)GameUtils.BaseID.SUPPORTCOUNT) {
                 Social.ReportProgress("ARSENAL_ACHIEVEMENT_ID", 100.0f, (bool success) => {
                     Debug.Log("Unlocked Arsenal Achievement");
                 });
@@ -547,7 +547,7 @@ public class WeaponController : UnitySingleton<WeaponController>
                 textRank.text = " Lv. " + UnitySingleton<UpgradeController>.Instance.GetWeaponRankLevel(weaponID, weaponLvlLimit);
 
                 var buttonRect = buttons[i].GetComponent<RectTransform>();
-                var anchoredPos = (Vector3) buttonRect.anchoredPosition;
+                var anchoredPos = buttonRect.anchoredPosition;
                 buttonWidth = buttonRect.rect.width;
                 anchoredPos.x = buttonWidth * buttonCount + 90f;
                 buttonRect.anchoredPosition = anchoredPos;
@@ -742,7 +742,7 @@ public class WeaponController : UnitySingleton<WeaponController>
 			movingProjectile.WeaponID = weaponID;
 			movingProjectile.TargetPosition = SpreadPosition(weaponID, firePos, i);
 
-			var startingPos = BaseController.Instance.Bases[weaponID].transform.position;;
+			var startingPos = BaseController.Instance.Bases[weaponID].transform.position;
 			if (weaponID == GameUtils.BaseID.ROCKETS) {
 				var dir = (movingProjectile.TargetPosition - startingPos).normalized;
 				var rot = Quaternion.AngleAxis(90f, Vector3.forward);
@@ -794,7 +794,7 @@ public class WeaponController : UnitySingleton<WeaponController>
 		// At most five tries. If every try lands outside the play area, the shell uses the
 		// unspread point.
 		for (int i = 0; i < maxTries; ++i) {
-			var randomMagnitude = UnityEngine.Random.Range(60.000004f * PlayfieldController.Instance.WidthScale / 4f, 60.000004f * PlayfieldController.Instance.WidthScale);
+			var randomMagnitude = UnityEngine.Random.Range(60f * PlayfieldController.Instance.WidthScale / 4f, 60f * PlayfieldController.Instance.WidthScale);
 			var randomDir = UnityEngine.Random.Range(0f, 360f);
 			var dir = Quaternion.AngleAxis(randomDir, Vector3.forward) * Vector3.up * randomMagnitude;
 			spreadPos += dir;
@@ -972,11 +972,11 @@ public class WeaponController : UnitySingleton<WeaponController>
     }
 
     /// <summary>
-    /// Starts or extends the reload consumable for each registered weapon. The cast from 0-5
-    /// expects the six weapon IDs to be the first six BaseID values.
+    /// Starts or extends the reload consumable for each registered weapon. The cast of the indexes
+    /// below SUPPORTCOUNT expects the weapon IDs to be the first BaseID values.
     /// </summary>
     public void PerformQuickFullAmmoRegen() {
-        for (int i = 0; i <= 5; ++i) {
+        for (int i = 0; i < (int)GameUtils.BaseID.SUPPORTCOUNT; ++i) {
             GameUtils.BaseID weaponID = (GameUtils.BaseID) i;
             if (!activeWeapons.ContainsKey(weaponID)) {
                 continue;
